@@ -31,22 +31,22 @@ namespace Device.XmppSimple
     public class XmppSimpleDevice : DeviceBase, IDisposable
     {
         private readonly AsyncLocked<XmppClient> m_LockedClient = new AsyncLocked<XmppClient>();
-        private readonly XmppSimpleDevice.XmppPeerFeature m_Feature;
+        private readonly XmppPeerFeature m_Feature;
         private readonly string m_Resource = string.Format("{0}_{1}", Platform.Current.Kind, DateTimeUtils.GetCurrentUnixTimestampSeconds());
 
         public XmppSimpleDevice()
           : base(DeviceType.Xmpp)
         {
-            this.m_Feature = new XmppSimpleDevice.XmppPeerFeature(this);
+            this.m_Feature = new XmppPeerFeature(this);
         }
         public override IFeature GetFeature(FeatureType type)
         {
-            return type != FeatureType.Peer ? (IFeature)null : (IFeature)this.m_Feature;
+            return type != FeatureType.Peer ? null : this.m_Feature;
         }
         private AsyncLocked<XmppClient> LockedClient { get { return this.m_LockedClient; } }
         protected override async Task KeepAliveProc(DeviceBase.KeepAliveState arg)
         {
-            XmppSimpleDevice.Credentials pvLoginData = (XmppSimpleDevice.Credentials)arg.InitialState;
+            Credentials pvLoginData = (Credentials)arg.InitialState;
             try
             {
                 bool provided = await this.UpdateLoginInfo(pvLoginData);
@@ -70,7 +70,7 @@ namespace Device.XmppSimple
         }
         protected override Task<object> InnerLoad(DeviceLoadInfo cfg)
         {
-            XmppSimpleDevice.Credentials data = new XmppSimpleDevice.Credentials();
+            Credentials data = new Credentials();
             data.SetPassword(cfg.Password);
             string username, domain;
             bool successful = cfg.Username.SplitEmailString(out username, out domain);
@@ -115,7 +115,7 @@ namespace Device.XmppSimple
                 this.IsReady = false;
             }
         }
-        private Task<bool> UpdateLoginInfo(XmppSimpleDevice.Credentials settings)
+        private Task<bool> UpdateLoginInfo(Credentials settings)
         {
             return this.LockedClient.UpdateObjectForResult(x =>
             {
@@ -249,7 +249,7 @@ namespace Device.XmppSimple
             {
                 return this.Device.LockedClient.ReaderLock(async x =>
                 {
-                    var availability2 = XmppSimpleDevice.XmppPeerFeature.ToImAvailability(availability.Availability);
+                    var availability2 = ToImAvailability(availability.Availability);
                     if (sendPhoto)
                     {
                         RawImage theAvatar = this.m_Profile.Photo ?? this.m_DefaultAvatar;
@@ -268,7 +268,7 @@ namespace Device.XmppSimple
             public override async Task UpdateMyProfile(PeerProfile info)
             {
                 // bind frequently changed information to the avatar
-                XmppSimpleDevice.XmppPeerFeature.PhotoUploadClosure pvData = new XmppSimpleDevice.XmppPeerFeature.PhotoUploadClosure();
+                PhotoUploadClosure pvData = new PhotoUploadClosure();
                 pvData.profile = info;
                 pvData.owner = this;
                 await this.Device.LockedClient.ReaderLock(pvData.UploadPhotoAsync, true);
@@ -282,7 +282,7 @@ namespace Device.XmppSimple
             {
                 return Task.FromResult(this.m_Availability);
             }
-            protected override async Task<PeerFeature<XmppSimpleDevice>.MonitorResult> InnerMonitorPeer(
+            protected override async Task<MonitorResult> InnerMonitorPeer(
                 Peer peer)
             {
                 var jid = peer.Id;
@@ -291,14 +291,14 @@ namespace Device.XmppSimple
                     {
                         if (x == null)
                         {
-                            return PeerFeature<XmppSimpleDevice>.MonitorResult.Detached;
+                            return MonitorResult.Detached;
                         }
                         if (jid.Equals(x.Me, StringComparison.OrdinalIgnoreCase))
                         {
-                            return PeerFeature<XmppSimpleDevice>.MonitorResult.Invalid;
+                            return MonitorResult.Invalid;
                         }
                         await x.AddContactAsync(new Jid(jid));
-                        return PeerFeature<XmppSimpleDevice>.MonitorResult.Valid;
+                        return MonitorResult.Valid;
                     }, true);
                 this.m_MonitoredJids.AddOrUpdate(jid, y => peer.Id, (y, z) => peer.Id);
                 return result;
@@ -479,7 +479,7 @@ namespace Device.XmppSimple
             private class PhotoUploadClosure
             {
                 public PeerProfile profile;
-                public XmppSimpleDevice.XmppPeerFeature owner;
+                public XmppPeerFeature owner;
                 public async Task UploadPhotoAsync(XmppClient client)
                 {
                     var profile = this.profile;
@@ -491,7 +491,7 @@ namespace Device.XmppSimple
                         {
                             using (var image = GraphicsEngine.Default.CreateImage(profile.Photo))
                             using (var imageForUpload = image.ResizeToFit(
-                                XmppSimpleDevice.XmppPeerFeature.AvatarSize, XmppSimpleDevice.XmppPeerFeature.AvatarSize, UcColor.White))
+                                AvatarSize, AvatarSize, UcColor.White))
                             {
                                 theAvatar = imageForUpload.ToRawImage();
                             }
@@ -512,7 +512,7 @@ namespace Device.XmppSimple
                     // bind frequently changed information to the avatar
                     string text = Hack.EncodeString(
                         this.owner.m_Availability.AbsenceText, 20);
-                    await client.SetStatusAsync(XmppSimpleDevice.XmppPeerFeature.ToImAvailability(this.owner.m_Availability.Availability), text);
+                    await client.SetStatusAsync(ToImAvailability(this.owner.m_Availability.Availability), text);
                 }
             }
 

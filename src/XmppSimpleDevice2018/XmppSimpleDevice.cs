@@ -46,10 +46,10 @@ namespace Device.XmppSimple
         private AsyncLocked<XmppClient> LockedClient { get { return this.m_LockedClient; } }
         protected override async Task KeepAliveProc(DeviceBase.KeepAliveState arg)
         {
-            Credentials pvLoginData = (Credentials)arg.InitialState;
+            Credentials credentials = (Credentials)arg.InitialState;
             try
             {
-                bool provided = await this.UpdateLoginInfo(pvLoginData);
+                bool provided = await this.UpdateLoginInfo(credentials);
                 if (provided)
                 {
                     await this.m_Feature.RefreshMyProfile();
@@ -249,7 +249,7 @@ namespace Device.XmppSimple
             {
                 return this.Device.LockedClient.ReaderLock(async x =>
                 {
-                    var availability2 = ToImAvailability(availability.Availability);
+                    var imAvailability = ToImAvailability(availability.Availability);
                     if (sendPhoto)
                     {
                         RawImage theAvatar = this.m_Profile.Photo ?? this.m_DefaultAvatar;
@@ -262,16 +262,16 @@ namespace Device.XmppSimple
                     }
                     string text = encodeStatus ?
                         Hack.EncodeString(availability.AbsenceText, (int)availability.Availability) : availability.AbsenceText;
-                    await x.SetStatusAsync(availability2, text);
+                    await x.SetStatusAsync(imAvailability, text);
                 }, true);
             }
             public override async Task UpdateMyProfile(PeerProfile info)
             {
                 // bind frequently changed information to the avatar
-                PhotoUploadClosure pvData = new PhotoUploadClosure();
-                pvData.profile = info;
-                pvData.owner = this;
-                await this.Device.LockedClient.ReaderLock(pvData.UploadPhotoAsync, true);
+                PhotoUploadClosure closure = new PhotoUploadClosure();
+                closure.profile = info;
+                closure.owner = this;
+                await this.Device.LockedClient.ReaderLock(closure.UploadPhotoAsync, true);
                 this.OnMyProfileChanged();
             }
             public override Task<PeerProfile> FetchMyProfile()
@@ -311,7 +311,7 @@ namespace Device.XmppSimple
             }
             public override Task<Peer[]> FetchPeers()
             {
-                return this.Device.LockedClient.ReaderLockForResult(pvClient => this.FetchPeers(pvClient), true);
+                return this.Device.LockedClient.ReaderLockForResult(client => this.FetchPeers(client), true);
             }
             public override async Task<Peer> FetchPeerById(string id)
             {
@@ -354,7 +354,7 @@ namespace Device.XmppSimple
             }
             private Task<PeerProfile> FetchPeerProfile(string jid = null)
             {
-                return this.Device.LockedClient.ReaderLockForResult(pvClient => this.FetchPeerProfile(pvClient, jid), false);
+                return this.Device.LockedClient.ReaderLockForResult(client => this.FetchPeerProfile(client, jid), false);
             }
             private void OnStatusChanged(string jid, AvailabilityPair availability)
             {
@@ -402,9 +402,9 @@ namespace Device.XmppSimple
                                 this.m_Profile = profile;
                                 this.OnMyProfileChanged();
                             }
-                            if (this.m_MonitoredJids.TryGetValue(jid, out string pvJid))
+                            if (this.m_MonitoredJids.TryGetValue(jid, out string peerId))
                             {
-                                this.GetMonitoredPeerById(pvJid)?.RaiseProfileChanged();
+                                this.GetMonitoredPeerById(peerId)?.RaiseProfileChanged();
                             }
                         }
                         catch (Exception x)
@@ -516,21 +516,20 @@ namespace Device.XmppSimple
                 }
             }
 
-            private async Task<PeerProfile> FetchPeerProfile(XmppClient pvClient, string jid = null)
+            private async Task<PeerProfile> FetchPeerProfile(XmppClient client, string jid = null)
             {
-                if (pvClient == null)
+                if (client == null)
                 {
                     return null;
                 }
-                jid = jid ?? pvClient.Me;
-                var vCard = await pvClient.GetvCardAsync(jid);
+                jid = jid ?? client.Me;
+                var vCard = await client.GetvCardAsync(jid);
                 XNamespace ns = XMPP.VCardNameSpace;
                 var binaryValues = vCard.Descendants(ns + XMPP.BinValueTag).
-                    Select(pvV => (string)pvV).FirstOrDefault();
+                    Select(element => (string)element).FirstOrDefault();
                 var mimeTypes = vCard.Descendants(ns + XMPP.MimeTypeTag).
-                    Select(pvM => (string)pvM).FirstOrDefault();
-                PeerProfile pvP = new PeerProfile();
-                var profile = pvP;
+                    Select(element => (string)element).FirstOrDefault();
+                var profile = new PeerProfile();
                 if (binaryValues == null)
                 {
                     return profile;

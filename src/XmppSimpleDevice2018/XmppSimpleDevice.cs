@@ -381,11 +381,11 @@ namespace Device.XmppSimple
                 string ownJid = client.Me;
                 var jid = (string.Concat(e.Jid.Node, '@', e.Jid.Domain)).ToLower();
                 bool isMe = jid.Equals(ownJid, StringComparison.OrdinalIgnoreCase);
-                int unix;
+                int code;
                 string absence;
-                if (Hack.DecodeString(e.Status.Message, out unix, out absence))
+                if (Hack.DecodeString(e.Status.Message, out code, out absence))
                 {
-                    if (unix == 20)
+                    if (code == 20)
                     {   // profile changed
                         try
                         {
@@ -414,7 +414,7 @@ namespace Device.XmppSimple
                     }
                     else
                     {   // availability changed
-                        UC.Common.Availability availability = (UC.Common.Availability)unix;
+                        UC.Common.Availability availability = (UC.Common.Availability)code;
                         var availabilityPair = new AvailabilityPair(availability, absence);
                         if (isMe &&
                             ((this.m_Availability.Availability != availability) ||
@@ -433,14 +433,14 @@ namespace Device.XmppSimple
             }
             public async Task RefreshMyProfile()
             {
-                string unused = null;
+                string absence = null;
                 this.m_Profile = await this.FetchPeerProfile();
                 bool useDefault;
                 if ((this.m_Profile?.Photo != null) &&
                     Hack.DecodeImage(
                         this.m_Profile.Photo.Buffer,
                         out UC.Common.Availability availability,
-                        out unused,
+                        out absence,
                         out useDefault))
                 {
                     if (useDefault)
@@ -452,7 +452,7 @@ namespace Device.XmppSimple
                 {
                     availability = UC.Common.Availability.Available;
                 }
-                this.m_Availability = new AvailabilityPair(availability, unused);
+                this.m_Availability = new AvailabilityPair(availability, absence);
                 await this.UpdateMyAvailability(this.m_Availability, false, false);
                 this.OnMyAvailabilityChanged(this.m_Availability);
                 this.OnMyProfileChanged();
@@ -525,17 +525,17 @@ namespace Device.XmppSimple
                 jid = jid ?? client.Me;
                 var vCard = await client.GetvCardAsync(jid);
                 XNamespace ns = XMPP.VCardNameSpace;
-                var binaryValues = vCard.Descendants(ns + XMPP.BinValueTag).
+                var binaryValue = vCard.Descendants(ns + XMPP.BinValueTag).
                     Select(element => (string)element).FirstOrDefault();
-                var mimeTypes = vCard.Descendants(ns + XMPP.MimeTypeTag).
+                var mimeType = vCard.Descendants(ns + XMPP.MimeTypeTag).
                     Select(element => (string)element).FirstOrDefault();
                 var profile = new PeerProfile();
-                if (binaryValues == null)
+                if (binaryValue == null)
                 {
                     return profile;
                 }
                 profile.Photo = new RawImage(Convert.FromBase64String(
-                    binaryValues), mimeTypes ?? Mime.Png);
+                    binaryValue), mimeType ?? Mime.Png);
                 return profile;
             }
         }

@@ -348,7 +348,7 @@ namespace Device.XmppSimple
                 Bundle bundle;
                 if (!string.IsNullOrEmpty(jid) && this.m_MonitoredJidInfo.TryGetValue(jid, out bundle))
                 {
-                    ((Bundle)monitoredPeer.Info).UpdateFrom(bundle);
+                    monitoredPeer.Info.UpdateFrom(bundle);
                 }
                 return monitoredPeer;
             }
@@ -379,7 +379,7 @@ namespace Device.XmppSimple
                     string.Format(Resources.OnStatusChanged,
                         e.Jid.Node, e.Status.Availability, e.Status.Message));
                 string ownJid = client.Me;
-                var jid = (string.Concat(e.Jid.Node, '@', e.Jid.Domain)).ToLower();
+                var jid = string.Concat(e.Jid.Node, '@', e.Jid.Domain).ToLower();
                 bool isMe = jid.Equals(ownJid, StringComparison.OrdinalIgnoreCase);
                 int code;
                 string absence;
